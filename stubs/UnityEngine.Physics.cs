@@ -154,7 +154,7 @@ namespace UnityEngine
         static Shape[] shapes = new Shape[0];
         static Collider[] owners = new Collider[0];
         static Node[] nodes = new Node[1];
-        static int nodeCount, stamp, builtVersion;
+        static int nodeCount, stamp, builtVersion, solidRoot = -1, triggerRoot = -1;
         static bool built;
         static int[] stack = new int[256], candidates = new int[256];
         static readonly List<RaycastHit> all = new List<RaycastHit>();
@@ -176,10 +176,14 @@ namespace UnityEngine
                     var s = list[i]; s.owner = col.snapIndex; s.layer = layer; s.trigger = col.isTrigger; list[i] = s;
                 }
             }
+            // Solid shapes and triggers get a tree each, so that queries ignoring triggers never visit the trigger volumes.
+            list.Sort((x, y) => x.trigger.CompareTo(y.trigger));
             shapes = list.ToArray(); owners = ownerList.ToArray();
+            int solids = 0; while (solids < shapes.Length && !shapes[solids].trigger) solids++;
             nodeCount = 0;
-            if (nodes.Length < 2 * shapes.Length + 1) nodes = new Node[2 * shapes.Length + 1];
-            Build(0, shapes.Length, 0);
+            if (nodes.Length < 2 * shapes.Length + 2) nodes = new Node[2 * shapes.Length + 2];
+            solidRoot = solids > 0 ? Build(0, solids, 0) : -1;
+            triggerRoot = solids < shapes.Length ? Build(solids, shapes.Length - solids, 0) : -1;
             builtVersion = EngineLoop.worldVersion; built = true;
         }
 
@@ -214,6 +218,13 @@ namespace UnityEngine
         }
         static float Get(Vector3 v, int axis) => axis == 0 ? v.x : axis == 1 ? v.y : v.z;
 
+        static int Roots(bool noTriggers)
+        {
+            int top = 0;
+            if (solidRoot >= 0) stack[top++] = solidRoot;
+            if (triggerRoot >= 0 && !noTriggers) stack[top++] = triggerRoot;
+            return top;
+        }
         static bool Skip(ref Shape s, int mask, bool noTriggers, int owner)
             => owner >= 0 ? s.owner != owner : (s.layer & mask) == 0 || noTriggers && s.trigger;
         static bool SkipNode(ref Node n, int mask, bool noTriggers) => (n.layers & mask) == 0 || noTriggers && !n.solid;
@@ -238,12 +249,12 @@ namespace UnityEngine
             bool noTriggers = q == QueryTriggerInteraction.Ignore;
             var inv = new Vector3(1 / (d.x != 0 ? d.x : 1e-30f), 1 / (d.y != 0 ? d.y : 1e-30f), 1 / (d.z != 0 ? d.z : 1e-30f));
             float best = maxDistance; int bestShape = -1; Vector3 bestNormal = default;
-            int top = 0; if (shapes.Length > 0) stack[top++] = 0;
+            int top = Roots(noTriggers && owner < 0);
             while (top > 0)
             {
                 int index = stack[--top];
                 ref Node n = ref nodes[index];
-                if (owner < 0 && SkipNode(ref n, mask, noTriggers) || !RayBox(o, inv, n.min, n.max, best)) continue;
+                if (owner < 0 && SkipNode(ref n, mask, noTriggers) || !RayBox(ref o, ref inv, ref n.min, ref n.max, best)) continue;
                 if (n.count == 0)
                 {
                     if (top + 2 > stack.Length) Array.Resize(ref stack, stack.Length * 2);
@@ -252,7 +263,7 @@ namespace UnityEngine
                 for (int i = n.start; i < n.start + n.count; i++)
                 {
                     ref Shape s = ref shapes[i];
-                    if (Skip(ref s, mask, noTriggers, owner) || !RayBox(o, inv, s.min, s.max, best)) continue;
+                    if (Skip(ref s, mask, noTriggers, owner) || !RayBox(ref o, ref inv, ref s.min, ref s.max, best)) continue;
                     if (!RayShape(ref s, o, d, best, out float t, out Vector3 normal)) continue;
                     if (mode == Any) return true;
                     if (mode == All) { AddAll(new RaycastHit { point = o + d * t, normal = normal, distance = t, collider = owners[s.owner] }); continue; }
@@ -272,14 +283,18 @@ namespace UnityEngine
             all.Add(h);
         }
 
-        static bool RayBox(Vector3 o, Vector3 inv, Vector3 min, Vector3 max, float maxT)
+        static bool RayBox(ref Vector3 o, ref Vector3 inv, ref Vector3 min, ref Vector3 max, float maxT)
         {
             float t1 = (min.x - o.x) * inv.x, t2 = (max.x - o.x) * inv.x;
-            float near = Math.Min(t1, t2), far = Math.Max(t1, t2);
+            float near = t1 < t2 ? t1 : t2, far = t1 < t2 ? t2 : t1;
+            if (far < 0 || near > maxT) return false;
             t1 = (min.y - o.y) * inv.y; t2 = (max.y - o.y) * inv.y;
-            near = Math.Max(near, Math.Min(t1, t2)); far = Math.Min(far, Math.Max(t1, t2));
+            if (t1 > t2) { float x = t1; t1 = t2; t2 = x; }
+            if (t1 > near) near = t1; if (t2 < far) far = t2;
+            if (near > far) return false;
             t1 = (min.z - o.z) * inv.z; t2 = (max.z - o.z) * inv.z;
-            near = Math.Max(near, Math.Min(t1, t2)); far = Math.Min(far, Math.Max(t1, t2));
+            if (t1 > t2) { float x = t1; t1 = t2; t2 = x; }
+            if (t1 > near) near = t1; if (t2 < far) far = t2;
             return near <= far && far >= 0 && near <= maxT;
         }
 
@@ -367,7 +382,7 @@ namespace UnityEngine
         // Shapes passing the mask and trigger filters whose bounds meet the box [min, max], into candidates.
         static int Gather(Vector3 min, Vector3 max, int mask, bool noTriggers)
         {
-            int count = 0, top = 0; if (shapes.Length > 0) stack[top++] = 0;
+            int count = 0, top = Roots(noTriggers);
             while (top > 0)
             {
                 int index = stack[--top];
