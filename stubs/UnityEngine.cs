@@ -21,7 +21,6 @@ namespace UnityEngine
 
         public Object() { Register(); }
         void Register() { id = ++nextId; destroyed = false; live.Add(this); }
-        internal static IEnumerable<Object> Live => live;
 
         public virtual string name { get => objectName; set => objectName = value; }
         public int GetInstanceID() => id;
@@ -37,8 +36,7 @@ namespace UnityEngine
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        internal virtual void OnDestroyed() { }
-        void Kill() { destroyed = true; live.Remove(this); OnDestroyed(); EngineLoop.worldVersion++; }
+        void Kill() { destroyed = true; live.Remove(this); EngineLoop.worldVersion++; }
 
         public static void Destroy(Object o)
         {
@@ -168,7 +166,6 @@ namespace UnityEngine
         public int layer { get => layerIndex; set { layerIndex = value; EngineLoop.worldVersion++; } }
         internal GameObject root { get { var t = transform; while (!ReferenceEquals(t.parentTransform, null)) t = t.parentTransform; return t.gameObject; } }
         public Scene scene => new Scene { handle = root.sceneHandle };
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && (ReferenceEquals(transform.parentTransform, null) ? !isAsset : transform.parentTransform.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
@@ -326,8 +323,6 @@ namespace UnityEngine
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -339,12 +334,6 @@ namespace UnityEngine
             if (HasParent) p = parentTransform.InverseTransformPoint(p);
             p = Quaternion.Inverse(localRotationValue) * (p - localPositionValue);
             return new Vector3(p.x / localScaleValue.x, p.y / localScaleValue.y, p.z / localScaleValue.z);
-        }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 TransformVector(Vector3 v)
-        {
-            var world = localRotationValue * Vector3.Scale(localScaleValue, v);
-            return HasParent ? parentTransform.TransformVector(world) : world;
         }
 
         public void SetParent(Transform newParent, bool worldPositionStays)
@@ -416,7 +405,6 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static float deltaTime { get; private set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
         internal static void Advance(float step)
@@ -424,8 +412,7 @@ namespace UnityEngine
             frameCount++;
             unscaledTime += step;
             realtimeSinceStartup += step;
-            deltaTime = step * timeScale;
-            time += deltaTime;
+            time += step * timeScale;
         }
     }
 

@@ -49,6 +49,19 @@ namespace SeraphicAscent.Tests
         }
 
         [Fact]
+        public void TheRadiancePulsesWithTimeUnlessACapturePhaseHoldsIt()
+        {
+            var world = World();
+            Call(world, "CelestialRadiance");
+            var living = world.GetComponentsInChildren<Light>()[0];
+            EngineLoop.Frame();
+            Assert.Equal(2.15f * (.96f + .08f * Mathf.Sin(Time.time * .38f)), living.intensity, 4);
+            world.SetRadianceCapturePhase(12f);
+            EngineLoop.RunFor(3f);
+            Assert.Equal(2.15f * (.96f + .08f * Mathf.Sin(12f * .38f)), living.intensity, 4);
+        }
+
+        [Fact]
         public void DestroyingTheStagePutsBackTheQualityAndCameraSettingsItChanged()
         {
             var world = World();
