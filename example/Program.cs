@@ -30,7 +30,7 @@ public static class Host
         EngineLoop.RunFor(5f);
     }
 
-    // As the game's logbook page: the stage entry's diorama, instantiated and shown.
+    // As the game's logbook page: the stage entry's diorama, instantiated, shown and closed again.
     static void ShowLogbook()
     {
         var entry = UnityEngine.Object.Instantiate(RoR2.SceneCatalog.FindSceneDef("seraphicascent").dioramaPrefab);
@@ -39,5 +39,6 @@ public static class Host
         Console.WriteLine("Logbook " + entry.name + ": " + entry.GetComponentsInChildren<MeshFilter>().Length + " meshes, " +
             entry.GetComponentsInChildren<Light>().Length + " lights, " + entry.GetComponentsInChildren<Collider>().Length +
             " colliders, scale " + miniature.localScale.x);
+        UnityEngine.Object.Destroy(entry);
     }
 }

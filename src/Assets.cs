@@ -48,6 +48,7 @@ namespace SeraphicAscent
                 System.Reflection.BindingFlags.Instance |
                 System.Reflection.BindingFlags.Public |
                 System.Reflection.BindingFlags.NonPublic);
+            if (info == null) throw new System.MissingMethodException(target.GetType().Name, method);
             info.Invoke(target, null);
         }
     }

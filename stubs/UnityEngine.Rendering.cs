@@ -19,7 +19,7 @@ namespace UnityEngine
     public enum LightType { Directional, Point }
     public enum LightRenderMode { Auto, ForcePixel }
     public enum LightShadows { None, Soft }
-    public enum FogMode { ExponentialSquared }
+    public enum FogMode { Linear, ExponentialSquared }
     public enum ShadowResolution { Medium, High }
     public enum ShadowQuality { All }
     public enum ParticleSystemRenderMode { Billboard, Stretch }
@@ -345,7 +345,7 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On }
     public enum AmbientMode { Skybox, Trilight }
-    public enum ReflectionProbeMode { Baked, Realtime }
+    public enum ReflectionProbeMode { Baked, Realtime, Custom }
     public enum IndexFormat { UInt16, UInt32 }
     public enum TextureDimension { Tex2D, Cube }
     public enum GraphicsDeviceType { Null, OpenGLCore }

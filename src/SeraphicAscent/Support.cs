@@ -114,7 +114,7 @@ namespace SeraphicAscent
                 {
                     var text=new System.Text.StringBuilder("index,x,y,z,reachable\n");
                         for (int i=0;i<ps.Count;i++)
-                        text.AppendLine(i+","+ps[i].x+","+ps[i].y+","+ps[i].z+","+reachable[i]);
+                        text.AppendLine(i+","+ps[i].x.ToString(System.Globalization.CultureInfo.InvariantCulture)+","+ps[i].y.ToString(System.Globalization.CultureInfo.InvariantCulture)+","+ps[i].z.ToString(System.Globalization.CultureInfo.InvariantCulture)+","+reachable[i]);
                     System.IO.File.WriteAllText(System.IO.Path.Combine(Plugin.Folder,"disconnected-nodes.csv"),text.ToString());
                     var blocked=new System.Text.StringBuilder();var count=0;
                     for (int a=0;a<ps.Count&&count<32;a++) if(!reachable[a])
@@ -231,7 +231,7 @@ namespace SeraphicAscent
                     adj[a].Add(new NodeGraph.Link { nodeIndexA = new NodeGraph.NodeIndex(a), nodeIndexB = new NodeGraph.NodeIndex(b),
                         distanceScore = len, hullMask = mask, jumpHullMask = 0, gateIndex = 0, maxSlope = Mathf.Abs(Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg) });
                     adj[b].Add(new NodeGraph.Link { nodeIndexA = new NodeGraph.NodeIndex(b), nodeIndexB = new NodeGraph.NodeIndex(a),
-                        distanceScore = len, hullMask = mask, jumpHullMask = 0, gateIndex = 0 });
+                        distanceScore = len, hullMask = mask, jumpHullMask = 0, gateIndex = 0, maxSlope = Mathf.Abs(Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg) });
                 }
             return adj;
         }

@@ -238,13 +238,13 @@ namespace SeraphicAscent
                     bool supported = false; Vector3 tested = Vector3.zero;
                     for (int attempt = 0; attempt < 2 && !supported; attempt++)
                     {
-                        tested = systemWorld.ClearStandingPoint(new Vector3(point.p[0]+attempt*2,point.p[1],point.p[2]),player);
+                        tested = systemWorld ? systemWorld.ClearStandingPoint(new Vector3(point.p[0]+attempt*2,point.p[1],point.p[2]),player) : new Vector3(point.p[0]+attempt*2,point.p[1],point.p[2]);
                         TeleportHelper.TeleportBody(player,tested+Vector3.up);
                         if(player.characterMotor) player.characterMotor.velocity=Vector3.zero;
                         for(int frame=0;frame<12&&!supported;frame++)
                         { yield return new WaitForSecondsRealtime(.25f);
                           supported=Mathf.Abs(player.footPosition.y-tested.y)<1.5f&&player.characterMotor&&player.characterMotor.isGrounded; }
-                        Log.LogInfo("SERAPH TEST standing probe "+point.name+" attempt="+attempt+" supported="+supported+" foot="+player.footPosition+" velocity="+(player.characterMotor?player.characterMotor.velocity.ToString():"missing")+" surface="+systemWorld.StandingSurface(player));
+                        Log.LogInfo("SERAPH TEST standing probe "+point.name+" attempt="+attempt+" supported="+supported+" foot="+player.footPosition+" velocity="+(player.characterMotor?player.characterMotor.velocity.ToString():"missing")+" surface="+(systemWorld?systemWorld.StandingSurface(player):"missing"));
                     }
                     Log.LogInfo("SERAPH TEST terrace " + point.name + " supported=" + supported + " position=" + player.footPosition);
                 }

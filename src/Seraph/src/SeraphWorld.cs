@@ -54,7 +54,7 @@ public sealed class StageWorld : MonoBehaviour {
         ambient.AddDirectionalLight(Vector3.up,new Color(.47f,.49f,.63f),.4f);
         RenderSettings.ambientProbe = ambient;
         RenderSettings.fog = true;
-        RenderSettings.fogMode = FogMode.ExponentialSquared;
+        RenderSettings.fogMode = FogMode.Linear;
         RenderSettings.fogStartDistance = 135;
         RenderSettings.fogEndDistance = 500;
         RenderSettings.fogColor = new Color(.20f,.24f,.34f);
@@ -701,7 +701,7 @@ public sealed class StageWorld : MonoBehaviour {
         cube.Create();
         owned.Add(cube);
         bool done=capture.RenderToCubemap(cube,63);
-        if(done) probe.customBakedTexture=cube;
+        if(done){ probe.mode=ReflectionProbeMode.Custom; probe.customBakedTexture=cube; }
         Destroy(captureObject);
         Plugin.Log.LogInfo("SERAPH ART reflection ready="+done);
     }
@@ -833,7 +833,7 @@ public sealed class StageWorld : MonoBehaviour {
             success&=nearby>0;
             rows.Add(new{p.p,groundNodesWithin45=nearby});
         }
-        System.IO.File.WriteAllText(System.IO.Path.Combine(Plugin.Folder,"physical-validation.json"),Newtonsoft.Json.JsonConvert.SerializeObject(new{success,groundNodes=2,rows},Newtonsoft.Json.Formatting.Indented));
+        System.IO.File.WriteAllText(System.IO.Path.Combine(Plugin.Folder,"physical-validation.json"),Newtonsoft.Json.JsonConvert.SerializeObject(new{success,groundNodes=groundPositions.Count,rows},Newtonsoft.Json.Formatting.Indented));
         Plugin.Log.LogInfo("SERAPH TEST physical surfaces and destinations="+success);
         if(SystemInfo.graphicsDeviceType!=UnityEngine.Rendering.GraphicsDeviceType.Null){
             Capture();
