@@ -19,7 +19,7 @@ namespace UnityEngine
     public enum LightType { Directional, Point }
     public enum LightRenderMode { Auto, ForcePixel }
     public enum LightShadows { None, Soft }
-    public enum FogMode { Linear, ExponentialSquared }
+    public enum FogMode { ExponentialSquared, Linear }
     public enum ShadowResolution { Medium, High }
     public enum ShadowQuality { All }
     public enum ParticleSystemRenderMode { Billboard, Stretch }

@@ -228,10 +228,11 @@ namespace SeraphicAscent
                         if (!Physics.CapsuleCast(p0, p1, def.radius * .92f, d.normalized, len, World, QueryTriggerInteraction.Ignore)) mask |= (1 << h);
                     }
                     if (mask == 0) continue;
+                    float slope = Mathf.Abs(Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg);
                     adj[a].Add(new NodeGraph.Link { nodeIndexA = new NodeGraph.NodeIndex(a), nodeIndexB = new NodeGraph.NodeIndex(b),
-                        distanceScore = len, hullMask = mask, jumpHullMask = 0, gateIndex = 0, maxSlope = Mathf.Abs(Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg) });
+                        distanceScore = len, hullMask = mask, jumpHullMask = 0, gateIndex = 0, maxSlope = slope });
                     adj[b].Add(new NodeGraph.Link { nodeIndexA = new NodeGraph.NodeIndex(b), nodeIndexB = new NodeGraph.NodeIndex(a),
-                        distanceScore = len, hullMask = mask, jumpHullMask = 0, gateIndex = 0, maxSlope = Mathf.Abs(Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg) });
+                        distanceScore = len, hullMask = mask, jumpHullMask = 0, gateIndex = 0, maxSlope = slope });
                 }
             return adj;
         }

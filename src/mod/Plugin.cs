@@ -238,7 +238,8 @@ namespace SeraphicAscent
                     bool supported = false; Vector3 tested = Vector3.zero;
                     for (int attempt = 0; attempt < 2 && !supported; attempt++)
                     {
-                        tested = systemWorld ? systemWorld.ClearStandingPoint(new Vector3(point.p[0]+attempt*2,point.p[1],point.p[2]),player) : new Vector3(point.p[0]+attempt*2,point.p[1],point.p[2]);
+                        var probe = new Vector3(point.p[0]+attempt*2,point.p[1],point.p[2]);
+                        tested = systemWorld ? systemWorld.ClearStandingPoint(probe,player) : probe;
                         TeleportHelper.TeleportBody(player,tested+Vector3.up);
                         if(player.characterMotor) player.characterMotor.velocity=Vector3.zero;
                         for(int frame=0;frame<12&&!supported;frame++)
