@@ -216,12 +216,12 @@ namespace SeraphicAscent
             var tp = TeleporterInteraction.instance;
             Log.LogInfo("SERAPH TEST systems stage=" + Stage.instance + " definition=" + (Stage.instance ? Stage.instance.sceneDef : null) +
                 " sceneInfo=" + SceneInfo.instance + " purchases=" + UnityEngine.Object.FindObjectsOfType<PurchaseInteraction>().Length + " bodies=" + CharacterBody.readOnlyInstancesList.Count);
-            var systemWorld = UnityEngine.Object.FindObjectOfType<StageWorld>();
-            if (systemWorld)
+            var stageWorld = UnityEngine.Object.FindObjectOfType<StageWorld>();
+            if (stageWorld)
             {
-                systemWorld.LightingSnapshot("host-ready");
-                systemWorld.SetStormCaptureFlash(false);
-                systemWorld.CaptureLightingComparison(player);
+                stageWorld.LightingSnapshot("host-ready");
+                stageWorld.SetStormCaptureFlash(false);
+                stageWorld.CaptureLightingComparison(player);
             }
             // Validation-only hidden invincibility.
             Time.timeScale = 1f;
@@ -239,13 +239,13 @@ namespace SeraphicAscent
                     for (int attempt = 0; attempt < 2 && !supported; attempt++)
                     {
                         var probe = new Vector3(point.p[0]+attempt*2,point.p[1],point.p[2]);
-                        tested = systemWorld ? systemWorld.ClearStandingPoint(probe,player) : probe;
+                        tested = stageWorld ? stageWorld.ClearStandingPoint(probe,player) : probe;
                         TeleportHelper.TeleportBody(player,tested+Vector3.up);
                         if(player.characterMotor) player.characterMotor.velocity=Vector3.zero;
                         for(int frame=0;frame<12&&!supported;frame++)
                         { yield return new WaitForSecondsRealtime(.25f);
                           supported=Mathf.Abs(player.footPosition.y-tested.y)<1.5f&&player.characterMotor&&player.characterMotor.isGrounded; }
-                        Log.LogInfo("SERAPH TEST standing probe "+point.name+" attempt="+attempt+" supported="+supported+" foot="+player.footPosition+" velocity="+(player.characterMotor?player.characterMotor.velocity.ToString():"missing")+" surface="+(systemWorld?systemWorld.StandingSurface(player):"missing"));
+                        Log.LogInfo("SERAPH TEST standing probe "+point.name+" attempt="+attempt+" supported="+supported+" foot="+player.footPosition+" velocity="+(player.characterMotor?player.characterMotor.velocity.ToString():"missing")+" surface="+(stageWorld?stageWorld.StandingSurface(player):"missing"));
                     }
                     Log.LogInfo("SERAPH TEST terrace " + point.name + " supported=" + supported + " position=" + player.footPosition);
                 }
@@ -331,7 +331,7 @@ namespace SeraphicAscent
 
         [RoR2.ConCommand(commandName = "seraph_go", flags = RoR2.ConVarFlags.SenderMustBeServer,
             helpText = "Travel to Seraphic Ascent during the current run.")]
-        static void GoToRooftops(RoR2.ConCommandArgs args)
+        static void GoToSeraphicAscent(RoR2.ConCommandArgs args)
         {
             if (!Run.instance) throw new RoR2.ConCommandException("Start a run first, then use seraph_go.");
             Run.instance.AdvanceStage(Definition);
@@ -380,12 +380,12 @@ namespace SeraphicAscent
             WispCheck("custom wisp skin absent", WispSkinAbsent(), "no custom skin types, components, body-start hooks or visual objects");
             WispCheck("custom music absent", WispMusicAbsent(), "no compiled wave voice, music callback or named music object");
             var ownedWisps = new List<CharacterMaster>();
-            var symmetricSnapshots = new Dictionary<CharacterBody, NativeWispSnapshot>();
+            var bodyStartSnapshots = new Dictionary<CharacterBody, NativeWispSnapshot>();
             System.Action<CharacterBody> captureBodySnapshot = body =>
             {
                 if (!body || !body.master || !ownedWisps.Contains(body.master) ||
-                    symmetricSnapshots.ContainsKey(body)) return;
-                try { symmetricSnapshots.Add(body, SnapshotNativeWisp(body)); }
+                    bodyStartSnapshots.ContainsKey(body)) return;
+                try { bodyStartSnapshots.Add(body, SnapshotNativeWisp(body)); }
                 catch (Exception error) { Log.LogError("SERAPH WISP TEST snapshot=False " + error); }
             };
             CharacterBody.onBodyStartGlobal += captureBodySnapshot;
@@ -421,8 +421,8 @@ namespace SeraphicAscent
                 if (!lesserBody || !greaterBody) yield break;
                 CaptureNativeWispFrame(lesserBody, "wisp-lesser-front", 0);
                 CaptureNativeWispFrame(greaterBody, "wisp-greater-front", 0);
-                VerifyNativeWisp("lesser", lesserBody, lesserCard, symmetricSnapshots);
-                VerifyNativeWisp("greater", greaterBody, greaterCard, symmetricSnapshots);
+                VerifyNativeWisp("lesser", lesserBody, lesserCard, bodyStartSnapshots);
+                VerifyNativeWisp("greater", greaterBody, greaterCard, bodyStartSnapshots);
 
                 // Leave native flight untouched; only the player is held at the test point.
                 bool lesserCharge=false, lesserFire=false, greaterCharge=false, greaterFire=false, greaterPoseCaptured=false;
@@ -454,8 +454,8 @@ namespace SeraphicAscent
                     "lesserDelta=" + (lesserBody?Vector3.Distance(lesserStart,lesserBody.corePosition):0f) +
                     " greaterDelta=" + (greaterBody?Vector3.Distance(greaterStart,greaterBody.corePosition):0f));
                 CaptureNativeWispFrame(lesserBody, "wisp-lesser-rear", 1);
-                VerifyNativeWisp("lesser after attacks", lesserBody, lesserCard, symmetricSnapshots);
-                VerifyNativeWisp("greater after attacks", greaterBody, greaterCard, symmetricSnapshots);
+                VerifyNativeWisp("lesser after attacks", lesserBody, lesserCard, bodyStartSnapshots);
+                VerifyNativeWisp("greater after attacks", greaterBody, greaterCard, bodyStartSnapshots);
                 // Native non-fatal and fatal damage on the disposable specimens.
                 yield return StartCoroutine(ProbeWispBullet(player, greaterBody, "greater", false));
                 yield return StartCoroutine(ProbeWispBullet(player, lesserBody, "lesser", true));
@@ -774,7 +774,7 @@ namespace SeraphicAscent
             {   var postLayer=temporary.AddComponent<UnityEngine.Rendering.PostProcessing.PostProcessLayer>();
                 postLayer.volumeLayer=LayerIndex.postProcess.mask;postLayer.volumeTrigger=temporary.transform;
                 postLayer.Init(resources[0]);postLayer.OnGlobalVolumesDirty();postLayer.OnVolumeSettingsChanged(); }
-            Vector3 player=body.corePosition,forward=body.transform.forward;
+            Vector3 center=body.corePosition,forward=body.transform.forward;
             forward=Vector3.ProjectOnPlane(forward,Vector3.up).normalized;if(forward.sqrMagnitude<.01f)forward=Vector3.forward;
             Vector3 side=Vector3.Cross(Vector3.up,forward);
             float distance=body.bodyIndex==BodyCatalog.FindBodyIndex("WispBody")?3.7f:7.5f;
@@ -782,14 +782,14 @@ namespace SeraphicAscent
             foreach(Vector3 candidateOffset in new[] { offset, offset + Vector3.up * distance * .5f,
                 side * distance + Vector3.up * distance * .2f, -side * distance + Vector3.up * distance * .2f })
             {
-                Vector3 candidate=player+candidateOffset;
+                Vector3 candidate=center+candidateOffset;
                 if (!Physics.CheckSphere(candidate,.08f,LayerIndex.world.mask,QueryTriggerInteraction.Ignore) &&
-                    !Physics.Linecast(player+candidateOffset,player,LayerIndex.world.mask,QueryTriggerInteraction.Ignore))
+                    !Physics.Linecast(candidate,center,LayerIndex.world.mask,QueryTriggerInteraction.Ignore))
                 {
                     offset=candidateOffset; break;
                 }
             }
-            rig.transform.position=player+offset; rig.transform.LookAt(player);
+            rig.transform.position=center+offset; rig.transform.LookAt(center);
             temporary.transform.localPosition=Vector3.zero; temporary.transform.localRotation=Quaternion.identity;
             target=new RenderTexture(1500,950,24,RenderTextureFormat.ARGB32);target.Create();
             capture.targetTexture=target;capture.Render();capture.Render();
@@ -825,11 +825,11 @@ namespace SeraphicAscent
             var card=Assets.Load<CharacterSpawnCard>("RoR2/Base/Wisp/cscLesserWisp.asset");
             try
             {
-                var requestSpawn=SpawnValidationWisp(card,controlled.footPosition+Vector3.up*5f,ownedWisps);
+                var wisp=SpawnValidationWisp(card,controlled.footPosition+Vector3.up*5f,ownedWisps);
                 float deadline=Time.realtimeSinceStartup+7f; CharacterBody body=null; CharacterModel model=null;
                 while(Time.realtimeSinceStartup<deadline)
                 {
-                    body=requestSpawn?requestSpawn.GetBody():null;
+                    body=wisp?wisp.GetBody():null;
                     model=body && body.modelLocator && body.modelLocator.modelTransform ? body.modelLocator.modelTransform.GetComponent<CharacterModel>() : null;
                     if(model && model.baseRendererInfos!=null && model.baseRendererInfos.Length>0) break;
                     yield return null;
