@@ -370,7 +370,7 @@ namespace SeraphicAscent
             }
             WispCheck("native teleporter bosses", bossesNative, "squad=" +
                 bosses.Count + " name=" + (tp && tp.bossGroup ? tp.bossGroup.bestObservedName : "missing") +
-                " members=" + string.Join(";", bossDiagnostics.ToArray()));
+                " members=" + string.Join(";", bossDiagnostics));
             WispCheck("native boss placement", tp && tp.bossDirector && tp.bossDirector.customPlacementBase == null,
                 "director=" + (tp ? tp.bossDirector : null));
             WispCheck("custom boss absent", BodyCatalog.FindBodyIndex("SeraphOphanimBody") == BodyIndex.None &&
@@ -446,8 +446,8 @@ namespace SeraphicAscent
                         Time.realtimeSinceStartup > deadline - 5f) break;
                     yield return null;
                 }
-                WispCheck("lesser native charge and fire", lesserCharge && lesserFire, "observed=" + string.Join(",", new List<string>(lesserStates).ToArray()));
-                WispCheck("greater native charge and fire", greaterCharge && greaterFire, "observed=" + string.Join(",", new List<string>(greaterStates).ToArray()));
+                WispCheck("lesser native charge and fire", lesserCharge && lesserFire, "observed=" + string.Join(",", lesserStates));
+                WispCheck("greater native charge and fire", greaterCharge && greaterFire, "observed=" + string.Join(",", greaterStates));
                 WispCheck("native flight remains active", lesserBody && greaterBody && (
                     (lesserBody.corePosition-lesserStart).sqrMagnitude>.01f||
                     (greaterBody.corePosition-greaterStart).sqrMagnitude>.01f),
@@ -559,17 +559,15 @@ namespace SeraphicAscent
             bool aiEnabled=false; if(body.master) foreach(var ai in body.master.GetComponents<RoR2.CharacterAI.BaseAI>()) aiEnabled|=ai&&ai.enabled;
             WispCheck(label+" native AI enabled",aiEnabled,"master="+body.master);
             if (!snapshots.TryGetValue(body, out var snapshot)) { WispCheck(label + " body-start snapshot", false, "native body-start snapshot missing"); return; }
-            bool machinesNative=true;
             var currentMachines=body.GetComponents<EntityStateMachine>();
-            machinesNative=currentMachines.Length==snapshot.machines.Length;
+            bool machinesNative=currentMachines.Length==snapshot.machines.Length;
             for(int index=0;index<snapshot.machines.Length;index++) machinesNative&=snapshot.machines[index]&&
                 System.Array.IndexOf(currentMachines,snapshot.machines[index])>=0&&
                 snapshot.machines[index].customName==snapshot.machineNames[index]&&
                 snapshot.machines[index].initialStateType.typeName==snapshot.initialStates[index]&&
                 snapshot.machines[index].mainStateType.typeName==snapshot.mainStates[index];
-            bool skillsNative=true;
             var currentSkills=body.GetComponents<GenericSkill>();
-            skillsNative=currentSkills.Length==snapshot.skills.Length;
+            bool skillsNative=currentSkills.Length==snapshot.skills.Length;
             for(int index=0;index<snapshot.skills.Length;index++) skillsNative&=snapshot.skills[index]&&
                 System.Array.IndexOf(currentSkills,snapshot.skills[index])>=0&&snapshot.skills[index].skillDef==snapshot.skillDefs[index];
             WispCheck(label + " native machines and skilldefs", machinesNative && skillsNative, "machines="+currentMachines.Length+" skills="+currentSkills.Length);
@@ -684,8 +682,7 @@ namespace SeraphicAscent
             var canonical=masterPrefab?masterPrefab.GetComponent<CharacterMaster>():null;
             bool catalog=bodyPrefab && canonical && master.bodyPrefab==bodyPrefab && canonical.bodyPrefab==bodyPrefab &&
                 body.name.IndexOf("Seraph",StringComparison.OrdinalIgnoreCase)<0;
-            string cardName=null;
-            bool fromNative=NativeMasterInDirector(tp.bossDirector,masterPrefab,out cardName);
+            bool fromNative=NativeMasterInDirector(tp.bossDirector,masterPrefab,out string cardName);
             if(!fromNative && tp.companionBoss) fromNative=NativeMasterInDirector(tp.companionBoss,masterPrefab,out cardName);
             if(!fromNative && ClassicStageInfo.instance) fromNative=NativeMasterInSelection(ClassicStageInfo.instance.monsterSelection,masterPrefab,out cardName);
             evidence=body.name+"[catalog="+catalog+",card="+(cardName??"missing")+",champion="+body.isChampion+"]";
