@@ -36,8 +36,8 @@ namespace SeraphicAscent
                 var color = palette[i];
                 material.color = new Color(color.r, color.g, color.b);
                 material.SetTexture("_MainTex", atlas);
-                var columns = i <= 2 ? 0 : (i == 3 || i == 4 || i == 12 ? 1 : (i == 8 ? 3 : 2));
-                material.SetVector("_Cell", new Vector4(columns % 2 * .5f, columns < 2 ? .5f : 0, .5f, .5f));
+                var cell = i <= 2 ? 0 : (i == 3 || i == 4 || i == 12 ? 1 : (i == 8 ? 3 : 2));
+                material.SetVector("_Cell", new Vector4(cell % 2 * .5f, cell < 2 ? .5f : 0, .5f, .5f));
                 material.SetFloat("_Metallic", 0); material.SetFloat("_Glossiness", .36f); material.SetFloat("_Relief", .055f);
                 material.SetFloat("_Transmission", 0); material.SetFloat("_RimGlow", 0); material.SetFloat("_Radiance", 0); material.SetFloat("_PulseWeight", 0);
                 material.SetColor("_EmissionColor", Color.black);
