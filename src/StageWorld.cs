@@ -338,7 +338,7 @@ public sealed class StageWorld : MonoBehaviour {
             // objects, first-person visibility and vanilla render settings.
             foreach(SceneCamera sceneCamera in UnityEngine.Object.FindObjectsOfType<SceneCamera>()){
                 if(!sceneCamera.cameraRigController || !sceneCamera.camera) continue;
-                Camera caller = sceneCamera.camera;
+                Camera sourceCamera = sceneCamera.camera;
                 CameraRigController rig = sceneCamera.cameraRigController;
                 Vector3 oldPosition=rig.transform.position;
                 Quaternion oldRotation=rig.transform.rotation;
@@ -352,7 +352,7 @@ public sealed class StageWorld : MonoBehaviour {
                 rigCamera.nearClipPlane = .1f;
                 rigCamera.farClipPlane = 1800;
                 rigCamera.fieldOfView = 60;
-                rigCamera.cullingMask = caller.cullingMask;
+                rigCamera.cullingMask = sourceCamera.cullingMask;
                 rigCamera.depthTextureMode = DepthTextureMode.Depth;
                 rigCamera.clearFlags = CameraClearFlags.Skybox;
                 rigObject.AddComponent<SceneCamera>();
@@ -408,7 +408,7 @@ public sealed class StageWorld : MonoBehaviour {
                     target.Release();
                     UnityEngine.Object.Destroy(target);
                     UnityEngine.Object.Destroy(rigObject);
-                    SceneCamera._camera=caller;
+                    SceneCamera._camera=sourceCamera;
                 }
                 break;
             }
@@ -421,11 +421,11 @@ public sealed class StageWorld : MonoBehaviour {
         float bestDistance = 64;
         bool found = false;
         HullDef hull = HullDef.Find(HullClassification.Human);
-        Vector3 spawn=V(layout.windStart);
+        Vector3 updraft=V(layout.windStart);
         foreach(Vector3 candidate in groundPositions){
             float distance=(candidate-target).sqrMagnitude;
             if(distance>=bestDistance) continue;
-            Vector3 difference=candidate-spawn;
+            Vector3 difference=candidate-updraft;
             // The updraft pad is reserved; any other clear terrace nearby may be used.
             if(Mathf.Abs(difference.y)<3 && new Vector2(difference.x,difference.z).sqrMagnitude<25) continue;
             bool clear=true;
