@@ -157,7 +157,7 @@ public sealed class StageWorld : MonoBehaviour {
         probe.hdr = true;
         probe.intensity = .8f;
         probe.farClipPlane = 650;
-        probe.cullingMask = (1 | (int)LayerIndex.world.mask);
+        probe.cullingMask = 1 | LayerIndex.world.mask;
         StartCoroutine(CaptureReflection(probe));
 
         StormWeather();
@@ -296,8 +296,7 @@ public sealed class StageWorld : MonoBehaviour {
                 if(seenMaterials.Add(material.GetInstanceID())) text.AppendLine(" material="+material.name+" shader="+material.shader.name+" supported="+material.shader.isSupported+" passCount="+material.passCount);
             }
         }
-        string output = text.ToString();
-        System.IO.File.WriteAllText(System.IO.Path.Combine(Plugin.Folder,"lighting-"+phase+".txt"),output);
+        System.IO.File.WriteAllText(System.IO.Path.Combine(Plugin.Folder,"lighting-"+phase+".txt"),text.ToString());
         Plugin.Log.LogInfo("SERAPH LIGHTING "+phase+" active="+SceneManager.GetActiveScene().name+" ambient="+RenderSettings.ambientSkyColor+" SH0="+ambient[0,0]);
     }
 
@@ -692,7 +691,7 @@ public sealed class StageWorld : MonoBehaviour {
         capture.farClipPlane=650;
         capture.allowHDR=true;
         capture.renderingPath=RenderingPath.Forward;
-        capture.cullingMask=1|(int)LayerIndex.world.mask;
+        capture.cullingMask=1|LayerIndex.world.mask;
         RenderTexture cube=new RenderTexture(128,128,16,RenderTextureFormat.ARGBHalf);
         cube.name="Choir | captured reflection";
         cube.dimension=UnityEngine.Rendering.TextureDimension.Cube;
@@ -787,7 +786,7 @@ public sealed class StageWorld : MonoBehaviour {
     void LateUpdate(){
         if(!Ready) return;
         foreach(Camera camera in Camera.allCameras){
-            if((camera.cullingMask & (int)LayerIndex.world.mask)!=0){
+            if((camera.cullingMask & LayerIndex.world.mask)!=0){
                 if(!previousFarPlanes.ContainsKey(camera)){
                     previousFarPlanes.Add(camera,camera.farClipPlane);
                     camera.farClipPlane=Mathf.Max(1800,camera.farClipPlane);

@@ -105,7 +105,7 @@ namespace SeraphicAscent
             var reachable = new bool[ps.Count]; int start = 0; float best = float.PositiveInfinity;
             for (int i = 0; i < ps.Count; i++) { float d=(ps[i]-V(layout.spawn)).sqrMagnitude; if (d<best){best=d;start=i;} }
             var queue=new Queue<int>(); queue.Enqueue(start); reachable[start]=true;
-            while (queue.Count>0) foreach (var link in links[queue.Dequeue()]) { var l=link; int b=l.nodeIndexB.nodeIndex; if (!reachable[b] && (l.hullMask&1)!=0) { reachable[b]=true; queue.Enqueue(b); } }
+            while (queue.Count>0) foreach (var link in links[queue.Dequeue()]) { int b=link.nodeIndexB.nodeIndex; if (!reachable[b] && (link.hullMask&1)!=0) { reachable[b]=true; queue.Enqueue(b); } }
             int unreachable=0;
             foreach (var r in reachable) if (!r) unreachable++;
             if (unreachable>12)
@@ -245,8 +245,8 @@ namespace SeraphicAscent
                 count++; var q = new Queue<int>(); q.Enqueue(start); seen[start] = true;
                 while (q.Count > 0) foreach (var l in adj[q.Dequeue()])
                 {
-                    var n = l; int i = n.nodeIndexB.nodeIndex;
-                    if (seen[i] || (n.hullMask & 1) == 0) continue;
+                    int i = l.nodeIndexB.nodeIndex;
+                    if (seen[i] || (l.hullMask & 1) == 0) continue;
                     seen[i] = true; q.Enqueue(i);
                 }
             }
