@@ -618,15 +618,15 @@ public sealed class StageWorld : MonoBehaviour {
         MapZone zone=recovery.AddComponent<MapZone>();
         zone.triggerType=MapZone.TriggerType.TriggerEnter;
         zone.zoneType=MapZone.ZoneType.OutOfBounds;
-        GameObject dimensionBounds=Child("Choir outer bounds");
-        dimensionBounds.layer=LayerIndex.collideWithCharacterHullOnly.intVal;
-        dimensionBounds.transform.position=new Vector3(0,170,16.5f);
-        BoxCollider dimensionVolume=dimensionBounds.AddComponent<BoxCollider>();
-        dimensionVolume.size=new Vector3(693,330,627);
-        dimensionVolume.isTrigger=true;
-        MapZone dimensionZone=dimensionBounds.AddComponent<MapZone>();
-        dimensionZone.triggerType=MapZone.TriggerType.TriggerExit;
-        dimensionZone.zoneType=MapZone.ZoneType.OutOfBounds;
+        GameObject outerBounds=Child("Choir outer bounds");
+        outerBounds.layer=LayerIndex.collideWithCharacterHullOnly.intVal;
+        outerBounds.transform.position=new Vector3(0,170,16.5f);
+        BoxCollider outerVolume=outerBounds.AddComponent<BoxCollider>();
+        outerVolume.size=new Vector3(693,330,627);
+        outerVolume.isTrigger=true;
+        MapZone outerZone=outerBounds.AddComponent<MapZone>();
+        outerZone.triggerType=MapZone.TriggerType.TriggerExit;
+        outerZone.zoneType=MapZone.ZoneType.OutOfBounds;
     }
 
     void WindShortcut(){
